@@ -1,0 +1,62 @@
+using System.Collections.Specialized;
+using AspAuthentication.Persistence;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+
+namespace AuthenticationTest
+{
+    /// <summary>
+    /// Each test drops the database first, so these tests destroy any data in it.
+    /// </summary>
+    [TestClass]
+    public class UnitOfWorkTest : TestBase
+    {
+        [TestMethod]
+        public void LibraryCanCreateDatabaseIfNoneExistFromMembership()
+        {
+            var config = ReadMembershipConfig();
+            NameValueCollection connectionStringCollection = config.Parameters;
+            ConnectionStringName = connectionStringCollection["connectionStringName"];
+            // The database must be gone before construction so that before is false and the
+            // UnitOfWork alone creates it.
+            DatabaseHelper.DropDatabase();
+            var before = DatabaseHelper.DatabaseExist;
+            // The second argument is passed as true in every case; the result is discarded because
+            // only the side effect on the database is tested.
+            new UnitOfWork(ConnectionStringName, true);
+            var after = DatabaseHelper.DatabaseExist;
+            Assert.IsFalse(before);
+            Assert.IsTrue(after);
+        }
+
+        [TestMethod]
+        public void LibraryCanCreateDatabaseIfNoneExistFromRole()
+        {
+            // Same check as above, but the connection string name comes from the role manager
+            // configuration.
+            var config = ReadRoleManagerConfig();
+            NameValueCollection connectionStringCollection = config.Parameters;
+            ConnectionStringName = connectionStringCollection["connectionStringName"];
+            DatabaseHelper.DropDatabase();
+            var before = DatabaseHelper.DatabaseExist;
+            new UnitOfWork(ConnectionStringName, true);
+            var after = DatabaseHelper.DatabaseExist;
+            Assert.IsFalse(before);
+            Assert.IsTrue(after);
+        }
+
+        [TestMethod]
+        public void LibraryCanCreateDatabaseIfNoneExistFromProfile()
+        {
+            // Same check, reading the connection string name from the profile configuration.
+            var config = ReadProfileConfig();
+            NameValueCollection connectionStringCollection = config.Parameters;
+            ConnectionStringName = connectionStringCollection["connectionStringName"];
+            DatabaseHelper.DropDatabase();
+            var before = DatabaseHelper.DatabaseExist;
+            new UnitOfWork(ConnectionStringName, true);
+            var after = DatabaseHelper.DatabaseExist;
+            Assert.IsFalse(before);
+            Assert.IsTrue(after);
+        }
+    }
+}
