@@ -94,9 +94,6 @@ namespace AuthenticationTest
         }
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
-            // Removing this convention stops Entity Framework from creating and checking its
-            // metadata table.
-            modelBuilder.Conventions.Remove<System.Data.Entity.Infrastructure.IncludeMetadataConvention>();
         }
 
         public DbSet<DomainUser> MembershipUsers { get; set; }

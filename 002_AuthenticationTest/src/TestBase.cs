@@ -15,9 +15,9 @@ namespace AuthenticationTest
         private PortalMembershipProvider _membershipProvider;
 
         protected const string ProviderName = "PortalMembershipProvider";
-        protected const string Username = "Username";
+        protected const string UserName = "Username";
         /// <summary>
-        /// Shares its value with Username; SampleMembershipUser passes Username as the provider
+        /// Shares its value with UserName; SampleMembershipUser passes UserName as the provider
         /// user key, and that key is reused for every user created by CreateTenTestUsers.
         /// </summary>
         protected const string ProviderUserKey = "Username";
@@ -51,7 +51,7 @@ namespace AuthenticationTest
         {
             get
             {
-                return new MembershipUser(ProviderName,Username,Username,Emailaddress,PasswordQuestion,Comment,IsApproved,IsLockedOut,TestTime,TestTime,TestTime,TestTime,TestTime);
+                return new MembershipUser(ProviderName,UserName,UserName,Emailaddress,PasswordQuestion,Comment,IsApproved,IsLockedOut,TestTime,TestTime,TestTime,TestTime,TestTime);
             }
         }
 
@@ -59,21 +59,21 @@ namespace AuthenticationTest
         /// The index selects from the providers listed in the test configuration; an index past the
         /// list's end fails, and a missing section makes the cast return null.
         /// </summary>
-        protected ProviderSettings ReadRoleManagerConfig(int index)
+        protected ProviderSettings ReadRoleManagerConfig(int index = 0)
         {
             var roleProviderSection = (RoleManagerSection)ConfigurationManager.GetSection("system.web/roleManager");
             var providerSettings = roleProviderSection.Providers[index];
             return providerSettings;
         }
 
-        protected ProviderSettings ReadMembershipConfig(int index)
+        protected ProviderSettings ReadMembershipConfig(int index = 0)
         {
             var membershipSection = (MembershipSection)ConfigurationManager.GetSection("system.web/membership");
             var providerSettings = membershipSection.Providers[index];
             return providerSettings;
         }
 
-        protected ProviderSettings ReadProfileConfig(int index)
+        protected ProviderSettings ReadProfileConfig(int index = 0)
         {
             var profileSection = (ProfileSection) ConfigurationManager.GetSection("system.web/profile");
             var providerSettings = profileSection.Providers[index];
@@ -92,7 +92,7 @@ namespace AuthenticationTest
             {
                 // Gives names Username0 through Username9, so repeated runs need CleanDatabase
                 // between them to avoid duplicates.
-                var username = String.Format("{0}{1}", Username, i);
+                var username = String.Format("{0}{1}", UserName, i);
                 // Status is overwritten by each call and holds only the last user's result; the
                 // cast assumes this provider returns DomainUser instances.
                 users.Add((DomainUser)membershipProvider.CreateUser(username, Password, Emailaddress, SampleMembershipUser.PasswordQuestion, PasswordAnswer, SampleMembershipUser.IsApproved, SampleMembershipUser.ProviderUserKey, out Status));

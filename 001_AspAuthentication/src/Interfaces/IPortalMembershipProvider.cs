@@ -1,0 +1,8 @@
+namespace AspAuthentication.Interfaces
+{
+    public interface IPortalMembershipProvider
+    {
+        bool LoginUser(string username, string password);
+        void LogoutUser();
+    }
+}

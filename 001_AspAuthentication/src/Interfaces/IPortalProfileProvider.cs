@@ -1,0 +1,6 @@
+namespace AspAuthentication.Interfaces
+{
+    public interface IPortalProfileProvider
+    {
+    }
+}
