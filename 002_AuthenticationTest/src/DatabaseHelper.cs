@@ -94,6 +94,8 @@ namespace AuthenticationTest
         }
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            modelBuilder.Entity<DomainUser>().HasMany(u => u.DomainRoles).WithMany(r => r.DomainUsers).Map(m => m.ToTable("DomainRoleDomainUsers"));
+            modelBuilder.Entity<Application>().HasMany(a => a.DomainUsers).WithMany(u => u.Applications).Map(m => m.ToTable("ApplicationDomainUsers"));
         }
 
         public DbSet<DomainUser> MembershipUsers { get; set; }

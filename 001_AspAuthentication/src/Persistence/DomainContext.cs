@@ -23,6 +23,9 @@ namespace AspAuthentication.Persistence
 		protected override void OnModelCreating(DbModelBuilder modelBuilder)
 		{
 			base.OnModelCreating(modelBuilder);
+			// The join tables keep the names their scripts, stored procedures and callers use.
+			modelBuilder.Entity<DomainUser>().HasMany(u => u.DomainRoles).WithMany(r => r.DomainUsers).Map(m => m.ToTable("DomainRoleDomainUsers"));
+			modelBuilder.Entity<Application>().HasMany(a => a.DomainUsers).WithMany(u => u.Applications).Map(m => m.ToTable("ApplicationDomainUsers"));
 		}
 	}
 }
