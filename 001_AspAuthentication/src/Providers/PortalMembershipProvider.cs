@@ -113,9 +113,14 @@ namespace AspAuthentication.Providers
                         user = UnitOfWork.Create(user);
                     }
 
-                    // associate application and user
-                    if (!IsUserInApplication(user.UserName, ApplicationName))
-                        AddUsersToApplications(new string[] { user.UserName }, new string[] { ApplicationName });
+                    // associate application and user; a user already in this application is a duplicate
+                    if (IsUserInApplication(user.UserName, ApplicationName))
+                    {
+                        user.Password = passwordTmp;
+                        status = MembershipCreateStatus.DuplicateUserName;
+                        return user;
+                    }
+                    AddUsersToApplications(new string[] { user.UserName }, new string[] { ApplicationName });
 
                 }
                 else
