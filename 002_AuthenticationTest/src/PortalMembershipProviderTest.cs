@@ -546,5 +546,46 @@ namespace AuthenticationTest
             Assert.IsFalse(Provider.ValidateUser(UserName, "Some value"));
         }
 
+        [TestMethod]
+        public void ApplicationsAgreeAndLoginAdmitsOnlyUsersOfTheProvidersApplication()
+        {
+            Provider.CreateUser(UserName, Password, Emailaddress, PasswordQuestion, PasswordAnswer, IsApproved, ProviderUserKey, out Status);
+            Provider.CreateApplication("SecondApplication");
+            Provider.AddUsersToApplications(new[] { UserName }, new[] { "SecondApplication" });
+            Assert.IsTrue(Provider.IsUserInApplication(UserName, ApplicationName));
+            Assert.IsTrue(Provider.IsUserInApplication(UserName, "SecondApplication"));
+            Assert.IsFalse(Provider.IsUserInApplication(UserName, "ThirdApplication"));
+            CollectionAssert.AreEquivalent(new[] { ApplicationName, "SecondApplication" }, Provider.GetApplicationsForUser(UserName));
+
+            // A user registered through a provider of another application has the right password
+            // but is not a user of this provider's application.
+            var otherProvider = new PortalMembershipProvider();
+            var settings = ReadMembershipConfig();
+            otherProvider.Initialize(settings.Name, settings.Parameters);
+            otherProvider.ApplicationName = "OtherApplication";
+            otherProvider.CreateUser("Outsider", Password, Emailaddress, PasswordQuestion, PasswordAnswer, IsApproved, ProviderUserKey, out Status);
+            Assert.AreEqual(MembershipCreateStatus.Success, Status);
+            Assert.IsFalse(Provider.LoginUser("Outsider", Password));
+            Assert.IsTrue(Provider.LoginUser(UserName, Password));
+        }
+
+        [TestMethod]
+        public void HashedPasswordsAreStoredAsSha1AndCheckedWithTheClearPassword()
+        {
+            var settings = ReadMembershipConfig(1);
+            var hashedProvider = new PortalMembershipProvider();
+            hashedProvider.Initialize(settings.Name, settings.Parameters);
+            hashedProvider.CreateUser(UserName, Password, Emailaddress, PasswordQuestion, PasswordAnswer, IsApproved, ProviderUserKey, out Status);
+            var stored = DatabaseHelper.RetrieveEntitiesFromDatabase<DomainUser>(string.Format("Select * from DomainUsers where Username =  '{0}'", UserName)).First();
+            using (var sha1 = System.Security.Cryptography.SHA1.Create())
+            {
+                var hash = sha1.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Password));
+                Assert.AreEqual(BitConverter.ToString(hash).Replace("-", ""), stored.Password);
+            }
+            Assert.IsTrue(hashedProvider.ValidateUser(UserName, Password));
+            Assert.IsTrue(hashedProvider.ChangePassword(UserName, Password, "newpassword"));
+            Assert.IsFalse(hashedProvider.ValidateUser(UserName, Password));
+            Assert.IsTrue(hashedProvider.ValidateUser(UserName, "newpassword"));
+        }
     }
 }

@@ -1,5 +1,7 @@
 using System.Collections.Specialized;
+using System.Linq;
 using AspAuthentication.Persistence;
+using AspAuthentication.Providers;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace AuthenticationTest
@@ -57,6 +59,28 @@ namespace AuthenticationTest
             var after = DatabaseHelper.DatabaseExist;
             Assert.IsFalse(before);
             Assert.IsTrue(after);
+        }
+
+        [TestMethod]
+        public void MissingTablesAreCreatedFromTheirScriptsAndTheProceduresRunAgainstThem()
+        {
+            ConnectionStringName = ReadMembershipConfig().Parameters["connectionStringName"];
+            new UnitOfWork(ConnectionStringName, true);
+            DatabaseHelper.ExecuteSql("DROP TABLE DomainRoleDomainUsers; DROP TABLE ProfileItems;");
+            new UnitOfWork(ConnectionStringName, true);
+            CleanDatabase();
+
+            var users = CreateTenTestUsers();
+            CreateTestRoles();
+            var roleProvider = new PortalRoleProvider();
+            var settings = ReadRoleManagerConfig();
+            roleProvider.Initialize(settings.Name, settings.Parameters);
+            roleProvider.AddUsersToRoles(new[] { users[0].UserName }, TestRoles.ToArray());
+            Assert.AreEqual(TestRoles.Count, DatabaseHelper.CountTableRows("DomainRoleDomainUsers"));
+            roleProvider.RemoveUsersFromRoles(new[] { users[0].UserName }, new[] { TestRoles[0] });
+            Assert.AreEqual(TestRoles.Count - 1, DatabaseHelper.CountTableRows("DomainRoleDomainUsers"));
+            CreateAuthenticatedProfilesForUsers(users.Take(1).ToList());
+            Assert.AreEqual(4, DatabaseHelper.CountTableRows("ProfileItems"));
         }
     }
 }
