@@ -38,15 +38,25 @@ public class Session
             {
                 if (reset) Reset();
                 var response = new Response();
-                switch (type)
+                try
                 {
-                    case 0x12: PreLogin(response); break;
-                    case 0x10: if (!Login(payload, response)) { Send(response); return; } break;
-                    case 0x01: Batch(payload, response); break;
-                    case 0x03: Rpc(payload, response); break;
-                    case 0x0E: TransactionRequest(payload, response); break;
-                    case 0x06: response.Done(Done, DoneAttention, 0); break;
-                    default: response.Error(50000, "Unsupported TDS message type " + type); response.Done(Done, DoneError, 0); break;
+                    switch (type)
+                    {
+                        case 0x12: PreLogin(response); break;
+                        case 0x10: if (!Login(payload, response)) { Send(response); return; } break;
+                        case 0x01: Batch(payload, response); break;
+                        case 0x03: Rpc(payload, response); break;
+                        case 0x0E: TransactionRequest(payload, response); break;
+                        case 0x06: response.Done(Done, DoneAttention, 0); break;
+                        default: throw new NotSupportedException("Unsupported TDS message type " + type);
+                    }
+                }
+                catch (Exception e) when (e is NotSupportedException or NpgsqlException or InvalidOperationException)
+                {
+                    Console.Error.WriteLine("[sqlserver stand-in] " + e.Message);
+                    response = new Response();
+                    response.Error(50000, e.Message);
+                    response.Done(Done, DoneError, 0);
                 }
                 Send(response);
             }

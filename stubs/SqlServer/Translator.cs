@@ -22,13 +22,8 @@ public static class Translator
 {
     private static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["nvarchar"] = "citext", ["varchar"] = "citext", ["nchar"] = "citext", ["char"] = "citext",
-        ["ntext"] = "citext", ["text"] = "citext", ["sysname"] = "citext",
-        ["bit"] = "boolean", ["datetime"] = "timestamp(3)", ["datetime2"] = "timestamp", ["smalldatetime"] = "timestamp(0)",
-        ["date"] = "date", ["varbinary"] = "bytea", ["binary"] = "bytea", ["image"] = "bytea",
-        ["int"] = "integer", ["bigint"] = "bigint", ["smallint"] = "smallint", ["tinyint"] = "smallint",
-        ["float"] = "double precision", ["real"] = "real", ["decimal"] = "numeric", ["numeric"] = "numeric",
-        ["uniqueidentifier"] = "uuid",
+        ["nvarchar"] = "citext", ["varchar"] = "citext", ["bit"] = "boolean", ["datetime"] = "timestamp(3)",
+        ["datetime2"] = "timestamp", ["varbinary"] = "bytea", ["int"] = "integer", ["bigint"] = "bigint",
     };
 
     private static readonly HashSet<string> Splitters = new(StringComparer.OrdinalIgnoreCase)
@@ -234,9 +229,7 @@ public static class Translator
                 o.Add(type);
                 if (next != null && next.IsPunct("("))
                 {
-                    var close = t.FindIndex(i + 1, x => x.IsPunct(")"));
-                    if (type == "numeric") o.Add(string.Join("", t.Skip(i + 1).Take(close - i).Select(x => x.Text)));
-                    i = close;
+                    i = t.FindIndex(i + 1, x => x.IsPunct(")"));
                 }
                 continue;
             }

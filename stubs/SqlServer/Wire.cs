@@ -55,14 +55,6 @@ public class PayloadReader
                 Byte();
                 return Byte() == 0 ? new Value(null, NpgsqlDbType.Boolean) : new Value(Byte() != 0, NpgsqlDbType.Boolean);
             }
-            case 0x6D: // FLTN
-            {
-                Byte();
-                var length = Byte();
-                if (length == 0) return new Value(null, NpgsqlDbType.Double);
-                var bytes = Take(length);
-                return new Value(length == 4 ? BitConverter.ToSingle(bytes) : BitConverter.ToDouble(bytes), NpgsqlDbType.Double);
-            }
             case 0x6F: // DATETIMN
             {
                 Byte();
@@ -72,11 +64,6 @@ public class PayloadReader
                 var days = (int)UInt32();
                 var ticks = UInt32();
                 return new Value(Epoch1900.AddDays(days).AddTicks((long)Math.Round(ticks * (TimeSpan.TicksPerSecond / 300.0))), NpgsqlDbType.Timestamp);
-            }
-            case 0x28: // DATEN
-            {
-                var length = Byte();
-                return length == 0 ? new Value(null, NpgsqlDbType.Date) : new Value(DateTime.MinValue.AddDays(ReadUInt24()), NpgsqlDbType.Date);
             }
             case 0x2A: // DATETIME2N
             {
@@ -89,38 +76,15 @@ public class PayloadReader
                 var ticks = (long)units * (long)Math.Pow(10, 7 - scale);
                 return new Value(DateTime.MinValue.AddDays(ReadUInt24()).AddTicks(ticks), NpgsqlDbType.Timestamp);
             }
-            case 0x6A: // DECIMALN
-            case 0x6C: // NUMERICN
-            {
-                Byte();
-                Byte();
-                var scale = Byte();
-                var length = Byte();
-                if (length == 0) return new Value(null, NpgsqlDbType.Numeric);
-                var positive = Byte() == 1;
-                var magnitude = new System.Numerics.BigInteger(Take(length - 1), isUnsigned: true);
-                var value = (decimal)magnitude / (decimal)Math.Pow(10, scale);
-                return new Value(positive ? value : -value, NpgsqlDbType.Numeric);
-            }
-            case 0x24: // GUIDN
-            {
-                Byte();
-                var length = Byte();
-                return length == 0 ? new Value(null, NpgsqlDbType.Uuid) : new Value(new Guid(Take(16)), NpgsqlDbType.Uuid);
-            }
             case 0xE7: // NVARCHAR
-            case 0xEF: // NCHAR
-            case 0xA7: // VARCHAR
-            case 0xAF: // CHAR
             {
                 var max = UInt16();
                 Take(5);
                 var bytes = max == 0xFFFF ? Plp() : Short();
                 if (bytes == null) return new Value(null, NpgsqlDbType.Unknown);
-                return new Value(type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes), NpgsqlDbType.Unknown);
+                return new Value(Encoding.Unicode.GetString(bytes), NpgsqlDbType.Unknown);
             }
             case 0xA5: // VARBINARY
-            case 0xAD: // BINARY
             {
                 var max = UInt16();
                 return new Value(max == 0xFFFF ? Plp() : Short(), NpgsqlDbType.Bytea);
@@ -151,7 +115,7 @@ public class PayloadReader
 /// <summary>The token stream of one response message.</summary>
 public class Response
 {
-    private enum Column { Int, Bit, DateTime, Float, Binary, Guid, Text }
+    private enum Column { Int, Bit, DateTime, Binary, Text }
 
     private readonly MemoryStream _s = new();
     private int _lastDone = -1;
@@ -243,9 +207,7 @@ public class Response
             columns[i] = type == typeof(bool) ? Column.Bit
                 : type == typeof(short) || type == typeof(int) || type == typeof(long) ? Column.Int
                 : type == typeof(DateTime) ? Column.DateTime
-                : type == typeof(double) || type == typeof(float) || type == typeof(decimal) ? Column.Float
                 : type == typeof(byte[]) ? Column.Binary
-                : type == typeof(Guid) ? Column.Guid
                 : Column.Text;
             Int32(0);
             UInt16(0x0001);
@@ -255,9 +217,7 @@ public class Response
                 case Column.Int: Byte(0x26); Byte(4); break;
                 case Column.Bit: Byte(0x68); Byte(1); break;
                 case Column.DateTime: Byte(0x2A); Byte(7); break;
-                case Column.Float: Byte(0x6D); Byte(8); break;
                 case Column.Binary: Byte(0xA5); UInt16(0xFFFF); break;
-                case Column.Guid: Byte(0x24); Byte(16); break;
                 default: Byte(0xE7); UInt16(0xFFFF); Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
             }
             BVarChar(names.GetValueOrDefault(reader.GetName(i), reader.GetName(i)));
@@ -291,16 +251,6 @@ public class Response
                         for (var b = 0; b < 5; b++) Byte((byte)(units >> (8 * b)));
                         var days = (int)(date.Date - DateTime.MinValue).TotalDays;
                         for (var b = 0; b < 3; b++) Byte((byte)(days >> (8 * b)));
-                        break;
-                    case Column.Float:
-                        if (value == null) { Byte(0); break; }
-                        Byte(8);
-                        Int64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(value)));
-                        break;
-                    case Column.Guid:
-                        if (value == null) { Byte(0); break; }
-                        Byte(16);
-                        Bytes(((Guid)value).ToByteArray());
                         break;
                     case Column.Binary:
                         Plp((byte[])value);
