@@ -12,7 +12,6 @@ public class Session
 {
     private const byte Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
     private const ushort DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttention = 0x20;
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private static readonly bool Trace = Environment.GetEnvironmentVariable("STANDIN_TRACE") == "1";
     private static long _transactions;
 
@@ -167,7 +166,7 @@ public class Session
         }
 
         r.EnvChange(1, Encoding.Unicode.GetBytes(database), Encoding.Unicode.GetBytes("master"), true);
-        r.EnvChange(7, Collation, Array.Empty<byte>(), false);
+        r.EnvChange(7, Response.Collation, Array.Empty<byte>(), false);
         r.EnvChange(4, Encoding.Unicode.GetBytes(_packetSize.ToString()), Encoding.Unicode.GetBytes(_packetSize.ToString()), true);
         var name = Encoding.Unicode.GetBytes("Microsoft SQL Server");
         r.Byte(0xAD);

@@ -115,6 +115,9 @@ public class PayloadReader
 /// <summary>The token stream of one response message.</summary>
 public class Response
 {
+    /// <summary>SQL_Latin1_General_CP1_CI_AS, the default collation.</summary>
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+
     private enum Column { Int, Bit, DateTime, Binary, Text }
 
     private readonly MemoryStream _s = new();
@@ -218,7 +221,7 @@ public class Response
                 case Column.Bit: Byte(0x68); Byte(1); break;
                 case Column.DateTime: Byte(0x2A); Byte(7); break;
                 case Column.Binary: Byte(0xA5); UInt16(0xFFFF); break;
-                default: Byte(0xE7); UInt16(0xFFFF); Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
+                default: Byte(0xE7); UInt16(0xFFFF); Bytes(Collation); break;
             }
             BVarChar(names.GetValueOrDefault(reader.GetName(i), reader.GetName(i)));
         }
