@@ -245,9 +245,7 @@ public class Session
                     r.EnvChange(request == 7 ? (byte)9 : (byte)10, Array.Empty<byte>(), descriptor, false);
                     break;
                 default:
-                    r.Error(50000, "Unsupported transaction manager request " + request);
-                    r.Done(Done, DoneError, 0);
-                    return;
+                    throw new NotSupportedException("Unsupported transaction manager request " + request);
             }
             r.Done(Done, 0, 0);
         }
