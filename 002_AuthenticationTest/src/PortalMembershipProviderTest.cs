@@ -121,6 +121,7 @@ namespace AuthenticationTest
                DatabaseHelper.RetrieveEntitiesFromDatabase<DomainUser>(string.Format("Select * from DomainUsers where Username =  '{0}'", UserName)).First();
             Assert.IsTrue(changePasswordStatus);
             Assert.AreNotEqual(results.Password, results2.Password);
+            Assert.IsFalse(Provider.ChangePassword(UserName, Password, "otherpassword"));
         }
 
         [TestMethod]
@@ -138,6 +139,7 @@ namespace AuthenticationTest
             Assert.AreEqual(results.Password, results2.Password);
             Assert.AreNotEqual(results.PasswordQuestion, results2.PasswordQuestion);
             Assert.AreNotEqual(results.PasswordAnswer, results2.PasswordAnswer);
+            Assert.IsFalse(Provider.ChangePasswordQuestionAndAnswer(UserName, "wrongpassword", "question", "answer"));
         }
 
         [TestMethod]
@@ -289,6 +291,9 @@ namespace AuthenticationTest
             var results = Provider.GetAllUsers(pageIndex, pageSize, out totalRecords);
             Assert.AreEqual(expectedRecordsReturned, totalRecords);
             Assert.AreEqual(expectedRecordsReturned, results.Count);
+            // The third page of four holds the last two of the ten users.
+            Assert.AreEqual(2, Provider.GetAllUsers(2, 4, out totalRecords).Count);
+            Assert.AreEqual(numOfUsers, totalRecords);
         }
 
         [TestMethod]
@@ -313,6 +318,19 @@ namespace AuthenticationTest
             // holds for a password format the provider can give back.
             Assert.AreEqual(expecteddomainuser.Password, actualPassword);
 
+            // The second entry of the test configuration leaves enablePasswordRetrieval unset.
+            var settings = ReadMembershipConfig(1);
+            var retrievalDisabled = new PortalMembershipProvider();
+            retrievalDisabled.Initialize(settings.Name, settings.Parameters);
+            try
+            {
+                retrievalDisabled.GetPassword(UserName, PasswordAnswer);
+            }
+            catch (Exception e)
+            {
+                ThrownException = e;
+            }
+            Assert.IsInstanceOfType(ThrownException, typeof(ProviderException));
         }
 
 
@@ -359,6 +377,8 @@ namespace AuthenticationTest
             Assert.IsTrue(domainuser.LastActivityDate < actualDomainUser.LastActivityDate);
             Assert.AreEqual(domainuser.PasswordQuestion, actualDomainUser.PasswordQuestion);
             Assert.AreEqual(domainuser.ProviderName, actualDomainUser.ProviderName);
+            // A user who is online is found without asking for online users too.
+            Assert.AreEqual(domainuser.UserName, ((DomainUser)Provider.GetUser(SampleMembershipUser.UserName, false)).UserName);
         }
 
         [TestMethod]
@@ -481,6 +501,7 @@ namespace AuthenticationTest
             // ResetPassword's return value must equal what is stored. This only holds if the
             // stored format is the same text as the returned password.
             Assert.AreEqual(actualPassword, results.Password);
+            Assert.AreNotEqual(actualPassword, Provider.ResetPassword(string.Format("{0}{1}", UserName, 3), PasswordAnswer));
         }
 
 
@@ -494,7 +515,9 @@ namespace AuthenticationTest
             DatabaseHelper.ExecuteSql(string.Format("Update DomainUsers SET IsLockedOut = 1  where Username =  '{0}'", UserName));
             var results =
               DatabaseHelper.RetrieveEntitiesFromDatabase<DomainUser>(string.Format("Select * from DomainUsers where Username =  '{0}'", UserName)).First();
+            Assert.IsFalse(Provider.ValidateUser(UserName, Password));
             Assert.IsTrue(Provider.UnlockUser(UserName));
+            Assert.IsTrue(Provider.ValidateUser(UserName, Password));
             var results2 =
               DatabaseHelper.RetrieveEntitiesFromDatabase<DomainUser>(string.Format("Select * from DomainUsers where Username =  '{0}'", UserName)).First();
             // This checks the snapshot taken before unlocking, to confirm the SQL update actually
@@ -526,6 +549,9 @@ namespace AuthenticationTest
             Provider.CreateUser(UserName, Password, SampleMembershipUser.Email, SampleMembershipUser.PasswordQuestion, PasswordAnswer, SampleMembershipUser.IsApproved,
                               SampleMembershipUser.ProviderUserKey, out Status);
             Assert.IsTrue(Provider.ValidateUser(UserName, Password));
+            // A user who is not approved is refused with the right password.
+            Provider.CreateUser("Unapproved", Password, Emailaddress, PasswordQuestion, PasswordAnswer, false, ProviderUserKey, out Status);
+            Assert.IsFalse(Provider.ValidateUser("Unapproved", Password));
         }
 
         [TestMethod]

@@ -6,6 +6,7 @@ namespace AspAuthentication.Providers
     using System.Web;
     using System.Web.Security;
     using System.Collections.Specialized;
+    using System.Configuration.Provider;
     using System.ComponentModel.DataAnnotations;
     using Persistence;
     using Core;
@@ -193,7 +194,8 @@ namespace AspAuthentication.Providers
         public override bool ChangePasswordQuestionAndAnswer(string username, string password, string newPasswordQuestion, string newPasswordAnswer)
         {
             var processedPassword = HandlePasswordHash(password);
-            var user = UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && u.Password == processedPassword);
+            var user = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword).FirstOrDefault();
+            if (user == null) return false;
 
             user.PasswordQuestion = newPasswordQuestion;
             user.PasswordAnswer = newPasswordAnswer;
@@ -204,13 +206,15 @@ namespace AspAuthentication.Providers
 
         public override string GetPassword(string username, string answer)
         {
+            if (!EnablePasswordRetrieval) throw new ProviderException("Password retrieval is not enabled.");
             return UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && u.PasswordAnswer == answer).Password;
         }
 
         public override bool ChangePassword(string username, string oldPassword, string newPassword)
         {
             var processedPassword = HandlePasswordHash(oldPassword);
-            var user = UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && u.Password == processedPassword);
+            var user = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword).FirstOrDefault();
+            if (user == null) return false;
 
             // process the new password
             user.Password = HandlePasswordHash(newPassword);
@@ -224,8 +228,8 @@ namespace AspAuthentication.Providers
         {
             var user = UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && u.PasswordAnswer == answer);
 
-            // reset to default password
-            var password = "Password123456";
+            // reset to a new random password
+            var password = Membership.GeneratePassword(14, MinRequiredNonAlphanumericCharacters);
 
             user.Password = HandlePasswordHash(password);
 
@@ -244,7 +248,7 @@ namespace AspAuthentication.Providers
             // hash it if required
             var processedPassword = HandlePasswordHash(password);
 
-            var users = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword);
+            var users = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword && u.IsApproved && !u.IsLockedOut);
 
             return users.Count > 0;
         }
@@ -254,7 +258,7 @@ namespace AspAuthentication.Providers
             var success = false;
 
             var processedPassword = HandlePasswordHash(password);
-            var users = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword);
+            var users = UnitOfWork.Search<DomainUser>(u => u.UserName == username && u.Password == processedPassword && u.IsApproved && !u.IsLockedOut);
 
             if (users.Count > 0)
             {
@@ -307,7 +311,7 @@ namespace AspAuthentication.Providers
 
         public override MembershipUser GetUser(string username, bool userIsOnline)
         {
-            return UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && u.IsOnline == userIsOnline);
+            return UnitOfWork.RetrieveDomainObject<DomainUser>(u => u.UserName == username && (!userIsOnline || u.IsOnline));
         }
 
         public override string GetUserNameByEmail(string email)
@@ -327,10 +331,10 @@ namespace AspAuthentication.Providers
             var users = UnitOfWork.Search<DomainUser>(null);
             var userCollection = new MembershipUserCollection();
 
-            foreach (var user in users)
+            foreach (var user in users.Skip(pageIndex * pageSize).Take(pageSize))
                 userCollection.Add(user.ToMembershipUser);
 
-            totalRecords = userCollection.Count;
+            totalRecords = users.Count;
 
             return userCollection;
         }
@@ -345,10 +349,10 @@ namespace AspAuthentication.Providers
             var users = UnitOfWork.Search<DomainUser>(u => u.UserName.Contains(usernameToMatch));
             var userCollection = new MembershipUserCollection();
 
-            foreach (var user in users)
+            foreach (var user in users.Skip(pageIndex * pageSize).Take(pageSize))
                 userCollection.Add(user.ToMembershipUser);
 
-            totalRecords = userCollection.Count;
+            totalRecords = users.Count;
 
             return userCollection;
         }
@@ -358,10 +362,10 @@ namespace AspAuthentication.Providers
             var users = UnitOfWork.Search<DomainUser>(u => u.Email.Contains(emailToMatch));
             var userCollection = new MembershipUserCollection();
 
-            foreach (var user in users)
+            foreach (var user in users.Skip(pageIndex * pageSize).Take(pageSize))
                 userCollection.Add(user.ToMembershipUser);
 
-            totalRecords = userCollection.Count;
+            totalRecords = users.Count;
 
             return userCollection;
         }
