@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration.Provider;
 using System.Linq;
 using AspAuthentication.Core;
 using AspAuthentication.Providers;
@@ -104,6 +106,20 @@ namespace AuthenticationTest
             var afterCount = DatabaseHelper.CountTableRows("DomainRoles");
             Assert.IsTrue(beforeCount == TestRoles.Count);
             Assert.IsTrue(afterCount == TestRoles.Count - 1);
+
+            // A role that still has a user is kept when the caller asks to refuse that.
+            var users = CreateTenTestUsers();
+            _provider.AddUsersToRoles(new[] { users[0].UserName }, new[] { TestRoles[1] });
+            try
+            {
+                _provider.DeleteRole(TestRoles[1], true);
+            }
+            catch (Exception e)
+            {
+                ThrownException = e;
+            }
+            Assert.IsInstanceOfType(ThrownException, typeof(ProviderException));
+            Assert.IsTrue(_provider.RoleExists(TestRoles[1]));
         }
 
         [TestMethod]

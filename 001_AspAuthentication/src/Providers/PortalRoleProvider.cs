@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration.Provider;
 using System.Linq;
 using System.Text;
 using System.Web.Security;
@@ -50,6 +51,11 @@ namespace AspAuthentication.Providers
 
         public override bool DeleteRole(string roleName, bool throwOnPopulatedRole)
         {
+            if (throwOnPopulatedRole && GetUsersInRole(roleName).Length > 0)
+            {
+                throw new ProviderException("Cannot delete a populated role.");
+            }
+
             this.UnitOfWork.DeleteDomainRole(roleName);
             return true;
         }
@@ -137,7 +143,7 @@ namespace AspAuthentication.Providers
             if (!String.IsNullOrWhiteSpace(defaultRoleNames))
             {
                 String[] defaultRoleNameArray = defaultRoleNames.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (String defaultRoleName in defaultRoleNameArray.Where((s) => { return s.Trim().Length > 0; }))
+                foreach (String defaultRoleName in defaultRoleNameArray.Select((s) => s.Trim()).Where((s) => { return s.Length > 0; }))
                 {
                     this.DefaultRoles.Add(defaultRoleName);
                     if (!this.RoleExists(defaultRoleName))
