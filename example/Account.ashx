@@ -67,7 +67,7 @@ public class AccountHandler : IHttpHandler
     {
         foreach (ProfileInfo profile in profiles)
         {
-            Write(profile.UserName + " authenticated=" + profile.IsAnonymous + " lastActivity=" + profile.LastActivityDate.ToString("s") + " settings=" + profile.Size);
+            Write(profile.UserName + " authenticated=" + !profile.IsAnonymous + " lastActivity=" + profile.LastActivityDate.ToString("s") + " settings=" + profile.Size);
         }
     }
 
@@ -242,7 +242,7 @@ public class AccountHandler : IHttpHandler
                     break;
                 case "deleteprofileinfos":
                     var infos = new ProfileInfoCollection();
-                    infos.Add(new ProfileInfo(Arg("user"), Flag("authenticated"), DateTime.Now, DateTime.Now, 0));
+                    infos.Add(new ProfileInfo(Arg("user"), !Flag("authenticated"), DateTime.Now, DateTime.Now, 0));
                     Write(profiles.DeleteProfiles(infos));
                     break;
                 case "deleteinactiveprofiles":

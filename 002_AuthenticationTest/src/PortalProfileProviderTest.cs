@@ -61,13 +61,13 @@ namespace AuthenticationTest
             var pic = new ProfileInfoCollection();
             foreach (var profile in profiles)
             {
-                // Each ProfileInfo is built from the stored profile's user name and authenticated
+                // Each ProfileInfo is built from the stored profile's user name and anonymous
                 // flag; the activity date is passed for both the activity and update dates and the
                 // item count stands in for size, so deletion must match on name and flag rather
                 // than on these values.
                 var pi = new ProfileInfo(
                     profile.Username,
-                    profile.Authenticated,
+                    !profile.Authenticated,
                     profile.LastActivityDate,
                     profile.LastActivityDate,
                     profile.ProfileData.Count);
@@ -75,7 +75,7 @@ namespace AuthenticationTest
             }
             var apPi = new ProfileInfo(
                     anonymousProfile.Username,
-                    anonymousProfile.Authenticated,
+                    !anonymousProfile.Authenticated,
                     anonymousProfile.LastActivityDate,
                     anonymousProfile.LastActivityDate,
                     anonymousProfile.ProfileData.Count);
@@ -107,7 +107,7 @@ namespace AuthenticationTest
             {
                 var pi = new ProfileInfo(
                     profile.Username,
-                    profile.Authenticated,
+                    !profile.Authenticated,
                     profile.LastActivityDate,
                     profile.LastActivityDate,
                     profile.ProfileData.Count);
@@ -135,7 +135,7 @@ namespace AuthenticationTest
                 // = 10.
                 var pi = new ProfileInfo(
                     anonymousProfile.Username,
-                    anonymousProfile.Authenticated,
+                    !anonymousProfile.Authenticated,
                     anonymousProfile.LastActivityDate,
                     anonymousProfile.LastActivityDate,
                     anonymousProfile.ProfileData.Count);
@@ -162,7 +162,24 @@ namespace AuthenticationTest
 
 
             //When
-            _provider.DeleteInactiveProfiles(ProfileAuthenticationOption.All, cutoffDate);
+            // Another application's provider deletes none of them.
+            var otherApplication = new PortalProfileProvider();
+            var settings = ReadProfileConfig(0);
+            otherApplication.Initialize(settings.Name, settings.Parameters);
+            otherApplication.ApplicationName = "OtherApplication";
+            otherApplication.DeleteInactiveProfiles(ProfileAuthenticationOption.All, cutoffDate);
+            Assert.AreEqual(11, DatabaseHelper.CountTableRows("Profiles"));
+            // A server whose culture writes dates in German deletes them as well.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                _provider.DeleteInactiveProfiles(ProfileAuthenticationOption.All, cutoffDate);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             //Then
             Assert.AreEqual(0, DatabaseHelper.CountTableRows("Profiles"));
@@ -485,6 +502,15 @@ namespace AuthenticationTest
             //THEN
             Assert.AreEqual(11, totalRecords);
             Assert.AreEqual(11, infoCollection.Count);
+            // The second page of ten holds the last profile.
+            Assert.AreEqual(1, _provider.GetAllProfiles(authenticationOption, 1, 10, out totalRecords).Count);
+            Assert.AreEqual(11, totalRecords);
+            // Another application's provider sees none of them.
+            var otherApplication = new PortalProfileProvider();
+            var settings = ReadProfileConfig(0);
+            otherApplication.Initialize(settings.Name, settings.Parameters);
+            otherApplication.ApplicationName = "OtherApplication";
+            Assert.AreEqual(0, otherApplication.GetAllProfiles(authenticationOption, pageIndex, pageSize, out totalRecords).Count);
         }
 
         
@@ -537,6 +563,7 @@ namespace AuthenticationTest
              //THEN
              Assert.AreEqual(1, totalRecords);
              Assert.AreEqual(1, infoCollection.Count);
+             Assert.IsTrue(infoCollection["Anonymous"].IsAnonymous);
          }
         
 
@@ -625,6 +652,7 @@ namespace AuthenticationTest
                         propertValues.Cast<SettingsPropertyValue>().Where(item => item.Name.Equals(sprop.Name)))
                 {
                     Assert.AreEqual(settingsPropertyValue.PropertyValue, spv.PropertyValue);
+                    Assert.AreEqual(typeof(string), spv.Property.PropertyType);
                     match = true;
                     break;
                 }

@@ -35,9 +35,8 @@ namespace AspAuthentication.Core
                 var collection = new SettingsPropertyValueCollection();
                 foreach (var item in ProfileData)
                 {
-                    // PropertyType is taken from the item object itself, not from the type of its
-                    // value.
-                    var settingsProperty = new SettingsProperty(item.Name) {DefaultValue = "", PropertyType = item.GetType()};
+                    // Each item's value is a string.
+                    var settingsProperty = new SettingsProperty(item.Name) {DefaultValue = "", PropertyType = typeof(string)};
                     var propValue = new SettingsPropertyValue(settingsProperty){PropertyValue = item.Value};
                     collection.Add(propValue);
                 }

@@ -73,13 +73,16 @@ namespace AspAuthentication.Persistence
         /// Deletes profile data from the database.
         /// </summary>
         /// <param name="userNames">The profiles to be deleted</param>
-        void DeleteProfiles(string[] userNames);
+        /// <param name="applicationName">The application the profiles belong to</param>
+        void DeleteProfiles(string[] userNames, string applicationName);
 
         /// <summary>
         /// Executes an SQL Command directly on the DB.
         /// </summary>
         /// <param name="sqlCommand">The SQL command to be executed</param>
-        void ExecuteSql(string sqlCommand);
+        /// <param name="parameters">The values of its parameters @p0, @p1, ...</param>
+        /// <returns>The number of rows affected</returns>
+        int ExecuteSql(string sqlCommand, params object[] parameters);
 
 
         /// <summary>

@@ -130,11 +130,11 @@ namespace AspAuthentication.Persistence
 			}
 		}
 
-		public void DeleteProfiles(string[] userNames)
+		public void DeleteProfiles(string[] userNames, string applicationName)
 		{
 			using (var dbContext = new DomainContext(ConnectionString))
 			{
-				var profilesToDelete = dbContext.Profiles.Where(p => userNames.Contains(p.Username));
+				var profilesToDelete = dbContext.Profiles.Where(p => userNames.Contains(p.Username) && p.ApplicationName == applicationName);
 
 				foreach (var profile in profilesToDelete)
 				{
@@ -203,11 +203,11 @@ namespace AspAuthentication.Persistence
 			throw new Exception(string.Format("The supplied type {0} is not supported", typeof(T).FullName));
 		}
 
-		public void ExecuteSql(string sqlCommand)
+		public int ExecuteSql(string sqlCommand, params object[] parameters)
 		{
 			using (var dbContext = new DomainContext(ConnectionString))
 			{
-				dbContext.Database.ExecuteSqlCommand(sqlCommand);
+				return dbContext.Database.ExecuteSqlCommand(sqlCommand, parameters);
 			}
 		}
 
@@ -322,7 +322,7 @@ namespace AspAuthentication.Persistence
 					}
 				}
 
-				throw;
+				throw new DbEntityValidationException(exceptionMessage.ToString(), dbEx.EntityValidationErrors, dbEx);
 			}
 		}
 

@@ -61,19 +61,18 @@ namespace AspAuthentication.Providers
 
         public override int DeleteInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
         {
-            // Format "F" writes the date in the current culture's full date and long time pattern.
+            // The date goes as a parameter, so no culture's date pattern reaches the database.
             // The cast relies on Anonymous being 0 and Authenticated being 1.
             var sql = authenticationOption.Equals(ProfileAuthenticationOption.All) ? 
-                string.Format("DELETE Profiles WHERE LastActivityDate < '{0:F}'", userInactiveSinceDate) : 
-                string.Format("DELETE Profiles WHERE Authenticated = {0} AND LastActivityDate < '{1:F}'", (int)authenticationOption, userInactiveSinceDate);
-            UnitOfWork.ExecuteSql(sql);
+                "DELETE Profiles WHERE LastActivityDate < @p1 AND ApplicationName = @p2" :
+                "DELETE Profiles WHERE Authenticated = @p0 AND LastActivityDate < @p1 AND ApplicationName = @p2";
 
-            return 1;
+            return UnitOfWork.ExecuteSql(sql, (int)authenticationOption, userInactiveSinceDate, ApplicationName);
         }
 
         public override int DeleteProfiles(string[] userNames)
         {
-            UnitOfWork.DeleteProfiles(userNames);
+            UnitOfWork.DeleteProfiles(userNames, ApplicationName);
             return 1;
         }
 
@@ -84,7 +83,7 @@ namespace AspAuthentication.Providers
             // becomes an empty string.
             foreach (ProfileInfo profile in profiles)
             {
-                builder.AppendFormat("EXECUTE [dbo].[DeleteProfiles] @authenticated={0},@userName='{1}';", Convert.ToInt32(profile.IsAnonymous), (profile.UserName ?? string.Empty).Replace("'", "''"));
+                builder.AppendFormat("EXECUTE [dbo].[DeleteProfiles] @authenticated={0},@userName='{1}';", Convert.ToInt32(!profile.IsAnonymous), (profile.UserName ?? string.Empty).Replace("'", "''"));
             }
 
             // An empty collection sends no SQL at all.
@@ -101,7 +100,7 @@ namespace AspAuthentication.Providers
             IList<Profile> profiles;
             if (authenticationOption.Equals(ProfileAuthenticationOption.All))
             {
-                profiles = UnitOfWork.Search<Profile>(p => p.Username.Contains(userNameToMatch) && p.LastActivityDate < userInactiveSinceDate);
+                profiles = UnitOfWork.Search<Profile>(p => p.Username.Contains(userNameToMatch) && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
             else
             {
@@ -109,13 +108,13 @@ namespace AspAuthentication.Providers
                 // to true.
                 bool temp = Convert.ToBoolean(authenticationOption);
                 profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.Username.Contains(userNameToMatch)
-                                                          && p.LastActivityDate < userInactiveSinceDate);
+                                                          && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
-            foreach (ProfileInfo pi in profiles.Select(profile => new ProfileInfo(
+            foreach (ProfileInfo pi in (pageSize > 0 ? profiles.Skip(pageIndex * pageSize).Take(pageSize) : profiles).Select(profile => new ProfileInfo(
                 profile.Username,
-                profile.Authenticated,
+                !profile.Authenticated,
                 profile.LastActivityDate,
                 profile.LastActivityDate,
                 profile.ProfileData.Count)))
@@ -123,8 +122,8 @@ namespace AspAuthentication.Providers
                 profileInfoCollection.Add(pi);
             }
 
-            // totalRecords is the number of profiles in the returned collection.
-            totalRecords = profileInfoCollection.Count;
+            // totalRecords counts every match; a page size of zero returns them all.
+            totalRecords = profiles.Count;
 
             return profileInfoCollection;
         }
@@ -134,18 +133,18 @@ namespace AspAuthentication.Providers
             IList<Profile> profiles;
             if (authenticationOption.Equals(ProfileAuthenticationOption.All))
             {
-                profiles = UnitOfWork.Search<Profile>(p => p.Username.Contains(userNameToMatch));
+                profiles = UnitOfWork.Search<Profile>(p => p.Username.Contains(userNameToMatch) && p.ApplicationName == ApplicationName);
             }
             else
             {
                 bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.Username.Contains(userNameToMatch));
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.Username.Contains(userNameToMatch) && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
-            foreach (ProfileInfo pi in profiles.Select(profile => new ProfileInfo(
+            foreach (ProfileInfo pi in (pageSize > 0 ? profiles.Skip(pageIndex * pageSize).Take(pageSize) : profiles).Select(profile => new ProfileInfo(
                 profile.Username,
-                profile.Authenticated,
+                !profile.Authenticated,
                 profile.LastActivityDate,
                 profile.LastActivityDate,
                 profile.ProfileData.Count)))
@@ -153,7 +152,7 @@ namespace AspAuthentication.Providers
                 profileInfoCollection.Add(pi);
             }
 
-            totalRecords = profileInfoCollection.Count;
+            totalRecords = profiles.Count;
 
             return profileInfoCollection;
         }
@@ -163,18 +162,18 @@ namespace AspAuthentication.Providers
             IList<Profile> profiles;
             if (authenticationOption.Equals(ProfileAuthenticationOption.All))
             {
-                profiles = UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate);
+                profiles = UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
             else
             {
                 bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.LastActivityDate < userInactiveSinceDate);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
-            foreach (ProfileInfo pi in profiles.Select(profile => new ProfileInfo(
+            foreach (ProfileInfo pi in (pageSize > 0 ? profiles.Skip(pageIndex * pageSize).Take(pageSize) : profiles).Select(profile => new ProfileInfo(
                 profile.Username,
-                profile.Authenticated,
+                !profile.Authenticated,
                 profile.LastActivityDate,
                 profile.LastActivityDate,
                 profile.ProfileData.Count)))
@@ -182,7 +181,7 @@ namespace AspAuthentication.Providers
                 profileInfoCollection.Add(pi);
             }
 
-            totalRecords = profileInfoCollection.Count;
+            totalRecords = profiles.Count;
 
             return profileInfoCollection;
         }
@@ -192,18 +191,18 @@ namespace AspAuthentication.Providers
             IList<Profile> profiles;
             if (authenticationOption.Equals(ProfileAuthenticationOption.All))
             {
-                profiles = UnitOfWork.Search<Profile>(null);
+                profiles = UnitOfWork.Search<Profile>(p => p.ApplicationName == ApplicationName);
             }
             else
             {
                 bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
-            foreach (ProfileInfo pi in profiles.Select(profile => new ProfileInfo(
+            foreach (ProfileInfo pi in (pageSize > 0 ? profiles.Skip(pageIndex * pageSize).Take(pageSize) : profiles).Select(profile => new ProfileInfo(
                 profile.Username,
-                profile.Authenticated,
+                !profile.Authenticated,
                 profile.LastActivityDate,
                 profile.LastActivityDate,
                 profile.ProfileData.Count)))
@@ -211,7 +210,7 @@ namespace AspAuthentication.Providers
                 profileInfoCollection.Add(pi);
             }
 
-            totalRecords = profileInfoCollection.Count;
+            totalRecords = profiles.Count;
 
             return profileInfoCollection;
         }
@@ -223,11 +222,11 @@ namespace AspAuthentication.Providers
         {
             if (authenticationOption.Equals(ProfileAuthenticationOption.All))
             {
-                return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate).Count();
+                return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName).Count();
             }
 
             bool temp = Convert.ToBoolean(authenticationOption);
-            return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.Authenticated == temp).Count();
+            return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.Authenticated == temp && p.ApplicationName == ApplicationName).Count();
         }
 
         public override void Initialize(string name, NameValueCollection config)
