@@ -34,6 +34,18 @@ namespace AuthenticationTest
             _provider.Initialize(settings.Name, settings.Parameters);
         }
 
+        /// <summary>
+        /// A provider on the same database for an application no test saves profiles for.
+        /// </summary>
+        private PortalProfileProvider OtherApplicationProvider()
+        {
+            var settings = ReadProfileConfig(0);
+            var provider = new PortalProfileProvider();
+            provider.Initialize(settings.Name, settings.Parameters);
+            provider.ApplicationName = "OtherApplication";
+            return provider;
+        }
+
         [TestInitialize]
         public void Setup()
         {
@@ -163,11 +175,7 @@ namespace AuthenticationTest
 
             //When
             // Another application's provider deletes none of them.
-            var otherApplication = new PortalProfileProvider();
-            var settings = ReadProfileConfig(0);
-            otherApplication.Initialize(settings.Name, settings.Parameters);
-            otherApplication.ApplicationName = "OtherApplication";
-            otherApplication.DeleteInactiveProfiles(ProfileAuthenticationOption.All, cutoffDate);
+            OtherApplicationProvider().DeleteInactiveProfiles(ProfileAuthenticationOption.All, cutoffDate);
             Assert.AreEqual(11, DatabaseHelper.CountTableRows("Profiles"));
             // A server whose culture writes dates in German deletes them as well.
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
@@ -223,6 +231,9 @@ namespace AuthenticationTest
             var usernames = users.Select(u => u.UserName).ToArray();
             Assert.AreEqual(11, DatabaseHelper.CountTableRows("Profiles"));
             //When
+            // Another application's provider deletes none of them.
+            OtherApplicationProvider().DeleteProfiles(usernames);
+            Assert.AreEqual(11, DatabaseHelper.CountTableRows("Profiles"));
             _provider.DeleteProfiles(usernames);
             //Then
             Assert.AreEqual(1, DatabaseHelper.CountTableRows("Profiles"));
@@ -506,11 +517,7 @@ namespace AuthenticationTest
             Assert.AreEqual(1, _provider.GetAllProfiles(authenticationOption, 1, 10, out totalRecords).Count);
             Assert.AreEqual(11, totalRecords);
             // Another application's provider sees none of them.
-            var otherApplication = new PortalProfileProvider();
-            var settings = ReadProfileConfig(0);
-            otherApplication.Initialize(settings.Name, settings.Parameters);
-            otherApplication.ApplicationName = "OtherApplication";
-            Assert.AreEqual(0, otherApplication.GetAllProfiles(authenticationOption, pageIndex, pageSize, out totalRecords).Count);
+            Assert.AreEqual(0, OtherApplicationProvider().GetAllProfiles(authenticationOption, pageIndex, pageSize, out totalRecords).Count);
         }
 
         
