@@ -151,16 +151,16 @@ namespace AspAuthentication.Providers
 
         public string HandlePasswordHash(string password)
         {
-            var password2 = password;
+            var processedPassword = password;
 
             switch (PasswordFormat)
             {
                 case MembershipPasswordFormat.Hashed:
-                    password2 = FormsAuthentication.HashPasswordForStoringInConfigFile(password, FormsAuthPasswordFormat.SHA1.ToString());
+                    processedPassword = FormsAuthentication.HashPasswordForStoringInConfigFile(password, FormsAuthPasswordFormat.SHA1.ToString());
                     break;
             }
 
-            return password2;
+            return processedPassword;
         }
 
         #endregion utility methods

@@ -106,8 +106,8 @@ namespace AspAuthentication.Providers
             {
                 // Outside All, Convert.ToBoolean maps Anonymous (0) to false and Authenticated (1)
                 // to true.
-                bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.Username.Contains(userNameToMatch)
+                bool authenticated = Convert.ToBoolean(authenticationOption);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == authenticated && p.Username.Contains(userNameToMatch)
                                                           && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
 
@@ -137,8 +137,8 @@ namespace AspAuthentication.Providers
             }
             else
             {
-                bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.Username.Contains(userNameToMatch) && p.ApplicationName == ApplicationName);
+                bool authenticated = Convert.ToBoolean(authenticationOption);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == authenticated && p.Username.Contains(userNameToMatch) && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
@@ -166,8 +166,8 @@ namespace AspAuthentication.Providers
             }
             else
             {
-                bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
+                bool authenticated = Convert.ToBoolean(authenticationOption);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == authenticated && p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
@@ -195,8 +195,8 @@ namespace AspAuthentication.Providers
             }
             else
             {
-                bool temp = Convert.ToBoolean(authenticationOption);
-                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == temp && p.ApplicationName == ApplicationName);
+                bool authenticated = Convert.ToBoolean(authenticationOption);
+                profiles = UnitOfWork.Search<Profile>(p => p.Authenticated == authenticated && p.ApplicationName == ApplicationName);
             }
 
             var profileInfoCollection = new ProfileInfoCollection();
@@ -225,8 +225,8 @@ namespace AspAuthentication.Providers
                 return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.ApplicationName == ApplicationName).Count();
             }
 
-            bool temp = Convert.ToBoolean(authenticationOption);
-            return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.Authenticated == temp && p.ApplicationName == ApplicationName).Count();
+            bool authenticated = Convert.ToBoolean(authenticationOption);
+            return UnitOfWork.Search<Profile>(p => p.LastActivityDate < userInactiveSinceDate && p.Authenticated == authenticated && p.ApplicationName == ApplicationName).Count();
         }
 
         public override void Initialize(string name, NameValueCollection config)
