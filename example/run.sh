@@ -6,7 +6,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(cd "$here/.." && pwd)
 
-dotnet build "$root/001_AspAuthentication/AspAuthentication.csproj" -c Release -o "$here/bin" -nologo -v q >/dev/null
+dotnet build "$root/AspAuthentication/AspAuthentication.csproj" -c Release -o "$here/bin" -nologo -v q >/dev/null
 bash "$root/stubs/SqlServer/start.sh"
 
 fastcgi-mono-server4 /applications=/:"$here" /socket=tcp:127.0.0.1:9000 &
